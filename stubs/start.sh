@@ -20,5 +20,6 @@ pgrep -x krb5kdc >/dev/null || krb5kdc
 echo "$password" | kinit "$user" >/dev/null
 mkdir -p "$SQLEXPRESS_DATA"
 pkill -f 'python3 .*/sqlexpress[.]py' && sleep 1
+: >/tmp/sqlexpress.out
 nohup python3 "$here/sqlexpress.py" </dev/null >/tmp/sqlexpress.out 2>&1 &
 until grep -q listening /tmp/sqlexpress.out; do kill -0 $!; sleep 0.2; done
