@@ -38,7 +38,7 @@ def receive(conn):
 
 
 def run(sql):
-    sql = re.sub(r'\.\[dbo\]', '', re.sub(r'SET IDENTITY_INSERT [^;]*;', '', sql))
+    sql = re.sub(r'\.\[dbo\]', '', re.sub(r'SET (IDENTITY_INSERT|XACT_ABORT) [^;]*;', '', sql))
     db = sqlite3.connect(':memory:', isolation_level=None)
     db.execute("ATTACH ':memory:' AS sys")
     db.execute('CREATE TABLE sys.databases(name)')
@@ -49,7 +49,8 @@ def run(sql):
     try:
         cursor = db.execute(sql)
     except sqlite3.ProgrammingError:
-        cursor = db.executescript(sql)
+        with db:
+            cursor = db.executescript(sql)
     if not cursor.description:
         return done(0x10, db.total_changes - base)
     reply = b'\x81' + struct.pack('<H', len(cursor.description))

@@ -104,7 +104,7 @@ namespace SOCTransfer
 
                 using (SqlConnection connInsert = new SqlConnection(connectionString))
                 {
-                    using (SqlCommand commandInsert = new SqlCommand("SET IDENTITY_INSERT [" + escapedToDb + "].[dbo].[ClientData] ON; " +
+                    using (SqlCommand commandInsert = new SqlCommand("SET XACT_ABORT ON; BEGIN TRANSACTION; SET IDENTITY_INSERT [" + escapedToDb + "].[dbo].[ClientData] ON; " +
                                                                      "INSERT INTO [" + escapedToDb + "].[dbo].[ClientData](UniqueKey, RECSTATUS, GlobalRecordId, FirstSaveLogonName, " +
                                                                      "FirstSaveTime, LastSaveLogonName, LastSaveTime) SELECT UniqueKey, RECSTATUS, GlobalRecordId, FirstSaveLogonName, " +
                                                                      "FirstSaveTime, LastSaveLogonName, LastSaveTime FROM [" + escapedFromDb + "].[dbo].[ClientData]; " +
@@ -116,7 +116,7 @@ namespace SOCTransfer
                                                                      "SELECT GlobalRecordId, CLIENTNAMEF, CLIENTNAMEL, CLIENTID, CLIENTSSN, CLIENTCOUNTY, CLIENTMAILADDRESS1, CLIENTMAILADDRESS2, CLIENTMAILADDRESS4 FROM [" + escapedFromDb + "].[dbo].[ClientData18]; " +
 
                                                                      "INSERT INTO [" + escapedToDb + "].[dbo].[ClientData10](GlobalRecordId, CLIENTDOB)" +
-                                                                     "SELECT GlobalRecordId, CLIENTDOB FROM [" + escapedFromDb + "].[dbo].[ClientData20]; " , connInsert))
+                                                                     "SELECT GlobalRecordId, CLIENTDOB FROM [" + escapedFromDb + "].[dbo].[ClientData20]; COMMIT TRANSACTION; " , connInsert))
                     {
                         connInsert.Open();
                         int iResultInsert = commandInsert.ExecuteNonQuery();

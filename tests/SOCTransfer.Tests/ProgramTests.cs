@@ -90,6 +90,7 @@ namespace SOCTransfer.Tests
 
             Assert.EndsWith("Error inserting data into Database! Please close window.\n", output);
             Assert.Contains("no such table: SOC_Epi_Info_V2.ClientData10", log);
+            Assert.Empty(Execute("SELECT * FROM [SOC_Epi_Info_V2].[ClientData]"));
         }
     }
 }
