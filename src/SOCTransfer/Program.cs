@@ -69,7 +69,7 @@ namespace SOCTransfer
                 {
                     if (strarr[i].Contains("SOC_Epi_Info_V2"))
                     {
-                        sqlTransferToDb = strarr.GetValue(i).ToString();
+                        sqlTransferToDb = strarr[i];
                     }
                 }
 
@@ -80,7 +80,7 @@ namespace SOCTransfer
                 {
                     if (strarr[i].Contains("SOC_Epi_Info_"))
                     {
-                        sqlTransferFromDb = strarr.GetValue(i).ToString();
+                        sqlTransferFromDb = strarr[i];
                     }
                 }
 
