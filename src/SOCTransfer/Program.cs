@@ -64,23 +64,23 @@ namespace SOCTransfer
             try
             {
                 //collect the from and to database name
-                string[] strarr = lstDbList.ToArray();
-                for (int i = 0; i < strarr.Length; i++)
+                string[] dbNames = lstDbList.ToArray();
+                for (int i = 0; i < dbNames.Length; i++)
                 {
-                    if (strarr[i].Contains("SOC_Epi_Info_V2"))
+                    if (dbNames[i].Contains("SOC_Epi_Info_V2"))
                     {
-                        sqlTransferToDb = strarr[i];
+                        sqlTransferToDb = dbNames[i];
                     }
                 }
 
-                int index = Array.IndexOf(strarr, sqlTransferToDb);
-                strarr[index] = "NA";
+                int index = Array.IndexOf(dbNames, sqlTransferToDb);
+                dbNames[index] = "NA";
 
-                for (int i = 0; i < strarr.Length; i++)
+                for (int i = 0; i < dbNames.Length; i++)
                 {
-                    if (strarr[i].Contains("SOC_Epi_Info_"))
+                    if (dbNames[i].Contains("SOC_Epi_Info_"))
                     {
-                        sqlTransferFromDb = strarr[i];
+                        sqlTransferFromDb = dbNames[i];
                     }
                 }
 
